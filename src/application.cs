@@ -29,7 +29,7 @@ namespace SyvaRel
         private const int ACTION_FIRE = 4;
         private const int ACTION_KEY = 5;
 
-        private const String APP_NAME = "Bluetooth Remote Control";
+        internal const String APP_NAME = "Bluetooth Remote Control";
         /// <summary>
         /// A key mapped to this exact text sends nothing. generateSendKeyString returns false for
         /// it.
@@ -533,7 +533,7 @@ namespace SyvaRel
                 if (inFile)
                 {
                     // Paths are relative to the current working directory.
-                    fileName = "profiles\\" + oldFileName + ".txt";
+                    fileName = "profiles/" + oldFileName + ".txt";
                     if (File.Exists(fileName))
                     {
                         stream = new FileStream(fileName, FileMode.Open, FileAccess.Read);
@@ -797,7 +797,7 @@ namespace SyvaRel
                     File.Delete(fileName);
                 }
 
-                fileName = "profiles\\" + obj.NAME + ".txt";
+                fileName = "profiles/" + obj.NAME + ".txt";
                 // File.Create truncates any existing file with this name.
                 stream = File.Create(fileName);
 
@@ -840,7 +840,7 @@ namespace SyvaRel
                 StreamReader reader=null;
                 if (isInFile)
                 {
-                    fileName = "profiles\\" + keyMapName + ".txt";
+                    fileName = "profiles/" + keyMapName + ".txt";
                     if (File.Exists(fileName))
                     {
                         stream = new FileStream(fileName, FileMode.Open, FileAccess.Read);
@@ -1128,7 +1128,7 @@ namespace SyvaRel
                
                 if (inFile)
                 {
-                    fileName = "profiles\\" + name + ".txt";
+                    fileName = "profiles/" + name + ".txt";
                     if (File.Exists(fileName))
                     {
                         stream = new FileStream(fileName, FileMode.Open, FileAccess.Read);
@@ -1192,7 +1192,7 @@ namespace SyvaRel
                     File.Delete(fileName);
                 }
 
-                fileName = "profiles\\" + obj.NAME + ".txt";
+                fileName = "profiles/" + obj.NAME + ".txt";
                 stream = File.Create(fileName);
 
                 StreamWriter streamwriter = new StreamWriter(stream);
@@ -1228,7 +1228,7 @@ namespace SyvaRel
             {
                 // Get open file action settings from given file
                 
-                fileName = "profiles\\" + name + ".txt";
+                fileName = "profiles/" + name + ".txt";
                 FileStream stream;
                 if (File.Exists(fileName))
                 {
