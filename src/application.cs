@@ -7,7 +7,7 @@ namespace SyvaRel
 {
     /// <summary>
     /// Handles remote-control input for the active profile. A profile is a text file under
-    /// "profiles\" that maps each phone key to a keystroke string. Input is routed by a small state
+    /// "profiles/" that maps each phone key to a keystroke string. Input is routed by a small state
     /// machine: no profile, main (keys are forwarded), or help (the help text is shown).
     /// </summary>
     public class application
@@ -512,7 +512,7 @@ namespace SyvaRel
         /// from mapValue, which must be "\r\n"-separated. Each recognised key line is replaced with
         /// the value from obj. Comment lines ("#") and lines starting with "[" are kept as they
         /// are, and any other line is dropped. The result is written to
-        /// "profiles\&lt;obj.NAME&gt;.txt". When inFile is set, the old file is deleted first, so a
+        /// "profiles/&lt;obj.NAME&gt;.txt". When inFile is set, the old file is deleted first, so a
         /// changed NAME renames the profile.
         /// </summary>
         public static void saveKeyMap(String oldFileName, KeyMapObj obj, String mapValue, Boolean inFile)
@@ -820,7 +820,7 @@ namespace SyvaRel
         }
 
         /// <summary>
-        /// Fills obj from a profile, either the file "profiles\&lt;keyMapName&gt;.txt" or
+        /// Fills obj from a profile, either the file "profiles/&lt;keyMapName&gt;.txt" or
         /// mapPayload when isInFile is false. Blank lines and lines starting with "#" are skipped.
         /// Values are cut at a fixed offset equal to the key's length, for example 11 for
         /// "EXECUTABLE=", so a key must begin its line even though the match is searched anywhere
@@ -1109,7 +1109,7 @@ namespace SyvaRel
         /// <summary>
         /// Same rewrite scheme as saveKeyMap, for an open-file action with NAME, PATH and
         /// PARAMETERS lines. Unlike saveKeyMap, every line is kept, and lines that are not
-        /// recognised are written unchanged. The output goes to "profiles\&lt;obj.NAME&gt;.txt",
+        /// recognised are written unchanged. The output goes to "profiles/&lt;obj.NAME&gt;.txt",
         /// and when inFile is set the old file is deleted first.
         /// </summary>
         public static void openFileActionSave(String name, OpenFileActionObj obj, String payload, Boolean inFile)
@@ -1213,7 +1213,7 @@ namespace SyvaRel
         }
 
         /// <summary>
-        /// Reads an open-file action, always from "profiles\&lt;name&gt;.txt". Blank lines and "#"
+        /// Reads an open-file action, always from "profiles/&lt;name&gt;.txt". Blank lines and "#"
         /// lines are skipped, and values are cut at the key length (5 for NAME and PATH, 11 for
         /// PARAMETERS). NAME is taken from the file here, unlike keyMapToRAM, where it comes from
         /// the argument.

@@ -23,7 +23,7 @@ namespace SyvaRel
         /// <summary>
         /// The profile names in the order of the menu last shown to the phone.
         /// </summary>
-        private String[] profiles = new String[0];
+        private String[] profiles;
         private bool appLoaded;
         /// <summary>
         /// True once the connected phone has sent its first packet, which gives phoneId.
