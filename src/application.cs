@@ -114,7 +114,7 @@ namespace SyvaRel
             if (keyMapData.EXECUTABLE.Length > 0)
             {
                 int startPos;
-                String fileName = "";
+                String fileName = keyMapData.EXECUTABLE;
                 // The token "%ProgramFolder%" is 15 characters long, so the skip of 15 lands just
                 // past it. For example, "%ProgramFolder%\App\app.exe" becomes the Program Files
                 // path followed by "\App\app.exe". The remainder is appended directly, so it must
@@ -127,8 +127,7 @@ namespace SyvaRel
                     fileName = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles) + fileName;
                 }
 
-                // fileName is filled in only when the token is present. Without the token, an
-                // empty name is passed here.
+                // Without the token, the path is passed as the profile gives it.
                 myLogic.executeExecutable(fileName, "");
             }
 

@@ -29,7 +29,7 @@ namespace SyvaRel.Tests
 
         public PhoneTests()
         {
-            WriteProfile("Beta", "EXECUTABLE=beta\nTEXT=Beta\nkeys\n[End]\nHELP=Beta help\n[End]\n1=H\n2=Shift + I\n3=Space\n4=<None>\nFIRE=Shift + 1\n");
+            WriteProfile("Beta", "TEXT=Beta\nkeys\n[End]\nHELP=Beta help\n[End]\n1=H\n2=Shift + I\n3=Space\n4=<None>\nFIRE=Shift + 1\n");
             WriteProfile("Alpha", "TEXT=Alpha\n[End]\n");
             TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
@@ -47,8 +47,12 @@ namespace SyvaRel.Tests
         }
 
         [Fact]
-        public void PickingAProfileShowsItsText()
+        public void PickingAProfileStartsItsProgramAndShowsItsText()
         {
+            String started = Path.GetFullPath("started");
+            File.WriteAllText("start", "#!/bin/sh\ntouch " + started + "\n");
+            chmod("start", 493);
+            WriteProfile("Beta", "EXECUTABLE=" + Path.GetFullPath("start") + "\nTEXT=Beta\nkeys\n[End]\n");
             using (Phone phone = Serve())
             {
                 Assert.Equal(MENU, phone.Read());
@@ -57,6 +61,11 @@ namespace SyvaRel.Tests
                 phone.Send(ID, KEY, '2');
                 Assert.Equal("dialog: Beta\r\nkeys", phone.Read());
             }
+            for (int i = 0; i < 100 && !File.Exists(started); i++)
+            {
+                Thread.Sleep(100);
+            }
+            Assert.True(File.Exists(started));
         }
 
         [Fact]
@@ -266,6 +275,9 @@ namespace SyvaRel.Tests
 
         [DllImport("libc")]
         private static extern int close(int fd);
+
+        [DllImport("libc")]
+        private static extern int chmod(String path, int mode);
 
         /// <summary>
         /// The phone's end of the link. Read gives each message from the program as text.
