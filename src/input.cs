@@ -148,9 +148,11 @@ namespace SyvaRel
                     //scale for acceleration
                     moveX *= (acc + 1);
                     moveY *= (acc + 1);
+                    // Coordinates are not clamped. Windows keeps the cursor on screen.
+                    Win32.SetCursorPos(p.x + moveX, p.y + moveY);
                     mut.WaitOne();
-                    // The picture is sent or queued before the cursor moves, so it reflects the
-                    // cursor position read at send time.
+                    // The picture is sent or queued after the cursor moves, so it shows the
+                    // cursor where this move left it.
                     if (mySettings.ShowDesktop == 1)
                     {
                         if (readyToSendPic == PHONE_READY)
@@ -163,8 +165,6 @@ namespace SyvaRel
                             update = true;
                     }
                     mut.ReleaseMutex();
-                    // Coordinates are not clamped. Windows keeps the cursor on screen.
-                    Win32.SetCursorPos(p.x + moveX, p.y + moveY);
                     if(limit >= LIMIT_COUNT)
                     {
                         myLogic.force();
