@@ -39,8 +39,8 @@ namespace SyvaRel
         public const String F10 = "F10";
         public const String F11 = "F11";
         public const String F12 = "F12";
-        public const String LEFT_PAREN = "[";
-        public const String RIGHT_PAREN = "]";
+        public const String LEFT_PAREN = "(";
+        public const String RIGHT_PAREN = ")";
         public const String PLUS = "+";
 
         public const byte MESSAGE_DIALOG = 1;

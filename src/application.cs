@@ -486,10 +486,10 @@ namespace SyvaRel
                     result = "{F12}";
                     break;
                 case (RemoteController.LEFT_PAREN):
-                    result = "{[}";
+                    result = "{(}";
                     break;
                 case (RemoteController.RIGHT_PAREN):
-                    result = "{]}";
+                    result = "{)}";
                     break;
                 case (RemoteController.PLUS):
                     // In SendKeys a bare "+" means Shift, so the braces are needed to send the
