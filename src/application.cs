@@ -814,6 +814,11 @@ namespace SyvaRel
 			}
 			catch (System.Exception saveException)
 			{
+                // The file is closed here too, so a failed rewrite leaves no file open.
+                if (stream != null)
+                {
+                    stream.Close();
+                }
                 MessageBox.Show("Could not save key map: "+saveException.ToString(), APP_NAME, MessageBoxButtons.OK, MessageBoxIcon.Error);
 			}
         }
@@ -1100,6 +1105,11 @@ namespace SyvaRel
 			}
 			catch (System.Exception saveException)
 			{
+                // The file is closed here too, so a profile that fails to load is not left open.
+                if (stream != null)
+                {
+                    stream.Close();
+                }
                 MessageBox.Show("Error reading " + fileName + ": " + saveException.ToString(), APP_NAME, MessageBoxButtons.OK, MessageBoxIcon.Information);
                 Console.WriteLine(saveException.Message.ToString());
 			}
