@@ -371,7 +371,7 @@ namespace SyvaRel
                     alt = true;
                 }
 
-                inText.Trim();
+                inText = inText.Trim();
                 inText = this.keyToValidSendData(inText);
                 returnText = returnText + inText;
                 if (ctrl)
@@ -874,21 +874,21 @@ namespace SyvaRel
                         if (startPos != -1)
                         {
                             obj.EXECUTABLE = inText.Substring(11, inText.Length - 11);
-                            obj.EXECUTABLE.Trim();
+                            obj.EXECUTABLE = obj.EXECUTABLE.Trim();
                         }
 
                         startPos = inText.IndexOf("CLASSNAME=", 0, inText.Length);
                         if (startPos != -1)
                         {
                             obj.CLASSNAME = inText.Substring(10, inText.Length - 10);
-                            obj.CLASSNAME.Trim();
+                            obj.CLASSNAME = obj.CLASSNAME.Trim();
                         }
 
                         startPos = inText.IndexOf("TITLE=", 0, inText.Length);
                         if (startPos != -1)
                         {
                             obj.TITLE = inText.Substring(6, inText.Length - 6);
-                            obj.TITLE.Trim();
+                            obj.TITLE = obj.TITLE.Trim();
                         }
 
                         // The text after "TEXT=" is the first line of the block. Further lines are
@@ -957,14 +957,14 @@ namespace SyvaRel
                         if (startPos != -1)
                         {
                             obj.NUM_RIGHT = inText.Substring(6, inText.Length - 6);
-                            obj.NUM_RIGHT.Trim();
+                            obj.NUM_RIGHT = obj.NUM_RIGHT.Trim();
                         }
 
                         startPos = inText.IndexOf("LEFT=", 0, inText.Length);
                         if (startPos != -1)
                         {
                             obj.NUM_LEFT = inText.Substring(5, inText.Length - 5);
-                            obj.NUM_LEFT.Trim();
+                            obj.NUM_LEFT = obj.NUM_LEFT.Trim();
                         }
 
                         // "UP=" is checked after the earlier keys on the same line. Because the
@@ -974,21 +974,21 @@ namespace SyvaRel
                         if (startPos != -1)
                         {
                             obj.NUM_UP = inText.Substring(3, inText.Length - 3);
-                            obj.NUM_UP.Trim();
+                            obj.NUM_UP = obj.NUM_UP.Trim();
                         }
 
                         startPos = inText.IndexOf("DOWN=", 0, inText.Length);
                         if (startPos != -1)
                         {
                             obj.NUM_DOWN = inText.Substring(5, inText.Length - 5);
-                            obj.NUM_DOWN.Trim();
+                            obj.NUM_DOWN = obj.NUM_DOWN.Trim();
                         }
 
                         startPos = inText.IndexOf("FIRE=", 0, inText.Length);
                         if (startPos != -1)
                         {
                             obj.NUM_FIRE = inText.Substring(5, inText.Length - 5);
-                            obj.NUM_FIRE.Trim();
+                            obj.NUM_FIRE = obj.NUM_FIRE.Trim();
                         }
 
                         // Digit keys are two characters long ("0=" to "9="), so any line whose
@@ -998,91 +998,91 @@ namespace SyvaRel
                         if (startPos != -1)
                         {
                             obj.NUM0 = inText.Substring(2, inText.Length - 2);
-                            obj.NUM0.Trim();
+                            obj.NUM0 = obj.NUM0.Trim();
                         }
 
                         startPos = inText.IndexOf("1=", 0, inText.Length);
                         if (startPos != -1)
                         {
                             obj.NUM1 = inText.Substring(2, inText.Length - 2);
-                            obj.NUM1.Trim();
+                            obj.NUM1 = obj.NUM1.Trim();
                         }
 
                         startPos = inText.IndexOf("2=", 0, inText.Length);
                         if (startPos != -1)
                         {
                             obj.NUM2 = inText.Substring(2, inText.Length - 2);
-                            obj.NUM2.Trim();
+                            obj.NUM2 = obj.NUM2.Trim();
                         }
 
                         startPos = inText.IndexOf("3=", 0, inText.Length);
                         if (startPos != -1)
                         {
                             obj.NUM3 = inText.Substring(2, inText.Length - 2);
-                            obj.NUM3.Trim();
+                            obj.NUM3 = obj.NUM3.Trim();
                         }
 
                         startPos = inText.IndexOf("4=", 0, inText.Length);
                         if (startPos != -1)
                         {
                             obj.NUM4 = inText.Substring(2, inText.Length - 2);
-                            obj.NUM4.Trim();
+                            obj.NUM4 = obj.NUM4.Trim();
                         }
 
                         startPos = inText.IndexOf("5=", 0, inText.Length);
                         if (startPos != -1)
                         {
                             obj.NUM5 = inText.Substring(2, inText.Length - 2);
-                            obj.NUM5.Trim();
+                            obj.NUM5 = obj.NUM5.Trim();
                         }
 
                         startPos = inText.IndexOf("6=", 0, inText.Length);
                         if (startPos != -1)
                         {
                             obj.NUM6 = inText.Substring(2, inText.Length - 2);
-                            obj.NUM6.Trim();
+                            obj.NUM6 = obj.NUM6.Trim();
                         }
 
                         startPos = inText.IndexOf("7=", 0, inText.Length);
                         if (startPos != -1)
                         {
                             obj.NUM7 = inText.Substring(2, inText.Length - 2);
-                            obj.NUM7.Trim();
+                            obj.NUM7 = obj.NUM7.Trim();
                         }
 
                         startPos = inText.IndexOf("8=", 0, inText.Length);
                         if (startPos != -1)
                         {
                             obj.NUM8 = inText.Substring(2, inText.Length - 2);
-                            obj.NUM8.Trim();
+                            obj.NUM8 = obj.NUM8.Trim();
                         }
 
                         startPos = inText.IndexOf("9=", 0, inText.Length);
                         if (startPos != -1)
                         {
                             obj.NUM9 = inText.Substring(2, inText.Length - 2);
-                            obj.NUM9.Trim();
+                            obj.NUM9 = obj.NUM9.Trim();
                         }
 
                         startPos = inText.IndexOf("STAR=", 0, inText.Length);
                         if (startPos != -1)
                         {
                             obj.KEY_STAR = inText.Substring(5, inText.Length - 5);
-                            obj.KEY_STAR.Trim();
+                            obj.KEY_STAR = obj.KEY_STAR.Trim();
                         }
 
                         startPos = inText.IndexOf("HASH=", 0, inText.Length);
                         if (startPos != -1)
                         {
                             obj.KEY_POUND = inText.Substring(5, inText.Length - 5);
-                            obj.KEY_POUND.Trim();
+                            obj.KEY_POUND = obj.KEY_POUND.Trim();
                         }
 
                         startPos = inText.IndexOf("CLEAR=", 0, inText.Length);
                         if (startPos != -1)
                         {
                             obj.KEY_CLEAR = inText.Substring(6, inText.Length - 6);
-                            obj.KEY_CLEAR.Trim();
+                            obj.KEY_CLEAR = obj.KEY_CLEAR.Trim();
                         }
                     }
 
@@ -1260,21 +1260,21 @@ namespace SyvaRel
                         if (startPos != -1)
                         {
                             obj.NAME = test.Substring(5, test.Length - 5);
-                            obj.NAME.Trim();
+                            obj.NAME = obj.NAME.Trim();
                         }
 
                         startPos = test.IndexOf("PATH=", 0, test.Length);
                         if (startPos != -1)
                         {
                             obj.PATH = test.Substring(5, test.Length - 5);
-                            obj.PATH.Trim();
+                            obj.PATH = obj.PATH.Trim();
                         }
 
                         startPos = test.IndexOf("PARAMETERS=", 0, test.Length);
                         if (startPos != -1)
                         {
                             obj.PARAMETERS = test.Substring(11, test.Length - 11);
-                            obj.PARAMETERS.Trim();
+                            obj.PARAMETERS = obj.PARAMETERS.Trim();
                         }
                     }
 
