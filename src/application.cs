@@ -1111,7 +1111,7 @@ namespace SyvaRel
                     stream.Close();
                 }
                 MessageBox.Show("Error reading " + fileName + ": " + saveException.ToString(), APP_NAME, MessageBoxButtons.OK, MessageBoxIcon.Information);
-                Console.WriteLine(saveException.Message.ToString());
+                Console.WriteLine(saveException.Message);
 			}
         }
 
@@ -1288,7 +1288,7 @@ namespace SyvaRel
             catch (System.Exception saveException)
             {
                 MessageBox.Show("Error reading " + fileName + ": " + saveException.ToString(), APP_NAME, MessageBoxButtons.OK, MessageBoxIcon.Information);
-                Console.WriteLine(saveException.Message.ToString());
+                Console.WriteLine(saveException.Message);
             }
         }
 

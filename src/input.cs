@@ -143,8 +143,8 @@ namespace SyvaRel
                             return;
                     }
                     //scale for slow
-                    moveX *= (int)data[5];
-                    moveY *= (int)data[5];
+                    moveX *= data[5];
+                    moveY *= data[5];
                     //scale for acceleration
                     moveX *= (acc + 1);
                     moveY *= (acc + 1);
