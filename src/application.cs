@@ -519,11 +519,9 @@ namespace SyvaRel
             String fileName = "";
             FileStream stream = null;
             StreamReader reader=null;
-            stream = null;
             String textToWrite="";
             String inText="";
             String newText="";
-            String mapPayload="";
             int test;
             Boolean b;
             
@@ -551,8 +549,7 @@ namespace SyvaRel
                 }
                 else
                 {
-                    mapPayload = mapValue;
-                    readNextLine(ref inText, ref mapPayload);
+                    readNextLine(ref inText, ref mapValue);
                 }
 
                 // Every key test searches anywhere in the line, not just at its start, and a later
@@ -593,7 +590,7 @@ namespace SyvaRel
                             }
                             else
                             {
-                                readNextLine(ref inText, ref mapPayload);
+                                readNextLine(ref inText, ref mapValue);
                             }
                             test = inText.IndexOf("[End]", 0, inText.Length);
                             if (test != -1)
@@ -620,7 +617,7 @@ namespace SyvaRel
                             }
                             else
                             {
-                                readNextLine(ref inText, ref mapPayload);
+                                readNextLine(ref inText, ref mapValue);
                             }
                             test = inText.IndexOf("[End]", 0, inText.Length);
                             if (test != -1)
@@ -782,7 +779,7 @@ namespace SyvaRel
                     }
                     else
                     {
-                        readNextLine(ref inText, ref mapPayload);
+                        readNextLine(ref inText, ref mapValue);
                     }
                 }
 
@@ -835,7 +832,6 @@ namespace SyvaRel
             String fileName="";
             String inText = "";
             int startPos;
-            String test = "";
             FileStream stream=null;
 
             try
@@ -860,8 +856,7 @@ namespace SyvaRel
                 }
                 else
                 {
-                    test = mapPayload;
-                    readNextLine(ref inText, ref test);
+                    readNextLine(ref inText, ref mapPayload);
                 }
 
                 // NAME comes from the argument, not from the file contents.
@@ -904,7 +899,7 @@ namespace SyvaRel
                             }
                             else
                             {
-                                readNextLine(ref inText, ref test);
+                                readNextLine(ref inText, ref mapPayload);
                             }
                             startPos = inText.IndexOf("[End]", 0, inText.Length);
                             // If the input ends before "[End]", inText becomes null and IndexOf
@@ -919,7 +914,7 @@ namespace SyvaRel
                                 }
                                 else
                                 {
-                                    readNextLine(ref inText, ref test);
+                                    readNextLine(ref inText, ref mapPayload);
                                 }
                                 startPos = inText.IndexOf("[End]", 0, inText.Length);
                             }
@@ -935,7 +930,7 @@ namespace SyvaRel
                             }
                             else
                             {
-                                readNextLine(ref inText, ref test);
+                                readNextLine(ref inText, ref mapPayload);
                             }
                             startPos = inText.IndexOf("[End]", 0, inText.Length);
                             while (startPos == -1)
@@ -947,7 +942,7 @@ namespace SyvaRel
                                 }
                                 else
                                 {
-                                    readNextLine(ref inText, ref test);
+                                    readNextLine(ref inText, ref mapPayload);
                                 }
                                 startPos = inText.IndexOf("[End]", 0, inText.Length);
                             }
@@ -1092,7 +1087,7 @@ namespace SyvaRel
                     }
                     else
                     {
-                        readNextLine(ref inText, ref test);
+                        readNextLine(ref inText, ref mapPayload);
                     }
                 }
 
