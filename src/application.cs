@@ -1289,21 +1289,21 @@ namespace SyvaRel
 
         /// <summary>
         /// Splits off the text before the first "\r\n" into nextLine and removes it, with the
-        /// separator, from containt. Only lines ending in "\r\n" are returned. For example,
+        /// separator, from content. Only lines ending in "\r\n" are returned. For example,
         /// "A\r\nB" gives "A" and leaves "B", and the next call returns null, so trailing text
-        /// without a separator is never returned. A null or empty containt also yields null, which
+        /// without a separator is never returned. A null or empty content also yields null, which
         /// ends the callers' loops.
         /// </summary>
-        public static void readNextLine(ref String nextLine, ref String containt)
+        public static void readNextLine(ref String nextLine, ref String content)
         {
             try
             {
-                int pos = containt.IndexOf("\r\n", 0, containt.Length);
+                int pos = content.IndexOf("\r\n", 0, content.Length);
                 if (pos != -1)
                 {
-                    nextLine = containt.Substring(0, pos);
+                    nextLine = content.Substring(0, pos);
                     // The skip of 2 is the length of "\r\n".
-                    containt = containt.Substring(pos + 2, containt.Length - (pos + 2));
+                    content = content.Substring(pos + 2, content.Length - (pos + 2));
                 }
                 else
                 {
