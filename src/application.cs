@@ -1225,7 +1225,7 @@ namespace SyvaRel
         public static void openFileActionToRam(String name, OpenFileActionObj obj)
         {
             String fileName="";
-            String test;
+            String inText;
             int startPos;
 
             try
@@ -1245,35 +1245,35 @@ namespace SyvaRel
                 }
                 StreamReader reader = new StreamReader(stream);
                 reader.BaseStream.Seek(0, SeekOrigin.Begin);
-                test = reader.ReadLine();
+                inText = reader.ReadLine();
 
-                while (test != null)
+                while (inText != null)
                 {
-                    if ((!test.StartsWith("#")) && (test.Length > 0))
+                    if ((!inText.StartsWith("#")) && (inText.Length > 0))
                     {
-                        startPos = test.IndexOf("NAME=", 0, test.Length);
+                        startPos = inText.IndexOf("NAME=", 0, inText.Length);
                         if (startPos != -1)
                         {
-                            obj.NAME = test.Substring(5, test.Length - 5);
+                            obj.NAME = inText.Substring(5, inText.Length - 5);
                             obj.NAME = obj.NAME.Trim();
                         }
 
-                        startPos = test.IndexOf("PATH=", 0, test.Length);
+                        startPos = inText.IndexOf("PATH=", 0, inText.Length);
                         if (startPos != -1)
                         {
-                            obj.PATH = test.Substring(5, test.Length - 5);
+                            obj.PATH = inText.Substring(5, inText.Length - 5);
                             obj.PATH = obj.PATH.Trim();
                         }
 
-                        startPos = test.IndexOf("PARAMETERS=", 0, test.Length);
+                        startPos = inText.IndexOf("PARAMETERS=", 0, inText.Length);
                         if (startPos != -1)
                         {
-                            obj.PARAMETERS = test.Substring(11, test.Length - 11);
+                            obj.PARAMETERS = inText.Substring(11, inText.Length - 11);
                             obj.PARAMETERS = obj.PARAMETERS.Trim();
                         }
                     }
 
-                    test = reader.ReadLine();
+                    inText = reader.ReadLine();
                 }
 
                 reader.Close();
