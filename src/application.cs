@@ -340,7 +340,7 @@ namespace SyvaRel
             Boolean ctrl = false;
             Boolean shift = false;
             Boolean alt = false;
-            Boolean b;
+            Boolean keysToSend;
 
             // A "<None>" value returns false and leaves returnText unchanged, so the caller sends
             // nothing.
@@ -381,13 +381,13 @@ namespace SyvaRel
                 if (alt)
                 { returnText = returnText + ")"; }
                 returnText.Trim();
-                b = true;
+                keysToSend = true;
             }
             else
             {
-                b = false;
+                keysToSend = false;
             }
-            return b;
+            return keysToSend;
         }
 
         /// <summary>
@@ -523,7 +523,7 @@ namespace SyvaRel
             String inText="";
             String newText="";
             int test;
-            Boolean b;
+            Boolean keepLine;
             
             try
             {	
@@ -559,18 +559,18 @@ namespace SyvaRel
                 while (inText != null)
                 {
                     newText = inText;
-                    b = false;
+                    keepLine = false;
                     test = inText.IndexOf("EXECUTABLE=", 0, inText.Length);
                     if (test != -1)
                     {
                         newText = "EXECUTABLE=" + obj.EXECUTABLE;
-                        b = true;
+                        keepLine = true;
                     }
                     test = inText.IndexOf("CLASSNAME=", 0, inText.Length);
                     if (test != -1)
                     {
                         newText = "CLASSNAME=" + obj.CLASSNAME;
-                        b = true;
+                        keepLine = true;
                     }
                     // TEXT and HELP are multi-line blocks ending at a line containing "[End]". The
                     // old block lines are consumed and discarded, and a single block with obj's
@@ -602,7 +602,7 @@ namespace SyvaRel
                                 run = false;
                             }
                         }
-                        b = true;
+                        keepLine = true;
                     }
                     test = inText.IndexOf("HELP=", 0, inText.Length);
                     if (test != -1)
@@ -626,14 +626,14 @@ namespace SyvaRel
                                 run = false;
                             }
                         }
-                        b = true;
+                        keepLine = true;
                     }
 
                     test = inText.IndexOf("TITLE=", 0, inText.Length);
                     if (test != -1)
                     {
                         newText = "TITLE=" + obj.TITLE;
-                        b = true;
+                        keepLine = true;
                     }
 
                     
@@ -642,123 +642,123 @@ namespace SyvaRel
                     if (test != -1)
                     {
                         newText = "RIGHT=" + obj.NUM_RIGHT;
-                        b = true;
+                        keepLine = true;
                     }
                     test = inText.IndexOf("LEFT=", 0, inText.Length);
                     if (test != -1)
                     {
                         newText = "LEFT=" + obj.NUM_LEFT;
-                        b = true;
+                        keepLine = true;
                     }
                     test = inText.IndexOf("UP=", 0, inText.Length);
                     if (test != -1)
                     {
                         newText = "UP=" + obj.NUM_UP;
-                        b = true;
+                        keepLine = true;
                     }
                     test = inText.IndexOf("DOWN=", 0, inText.Length);
                     if (test != -1)
                     {
                         newText = "DOWN=" + obj.NUM_DOWN;
-                        b = true;
+                        keepLine = true;
                     }
                     test = inText.IndexOf("FIRE=", 0, inText.Length);
                     if (test != -1)
                     {
                         newText = "FIRE=" + obj.NUM_FIRE;
-                        b = true;
+                        keepLine = true;
                     }
                     test = inText.IndexOf("0=", 0, inText.Length);
                     if (test != -1)
                     {
                         newText = "0="+obj.NUM0;
-                        b = true;
+                        keepLine = true;
                     }
                     test = inText.IndexOf("1=", 0, inText.Length);
                     if (test != -1)
                     {
                         newText = "1=" + obj.NUM1;
-                        b = true;
+                        keepLine = true;
                     }
                     test = inText.IndexOf("2=", 0, inText.Length);
                     if (test != -1)
                     {
                         newText = "2=" + obj.NUM2;
-                        b = true;
+                        keepLine = true;
                     }
                     test = inText.IndexOf("3=", 0, inText.Length);
                     if (test != -1)
                     {
                         newText = "3=" + obj.NUM3;
-                        b = true;
+                        keepLine = true;
                     }
                     test = inText.IndexOf("4=", 0, inText.Length);
                     if (test != -1)
                     {
                         newText = "4=" + obj.NUM4;
-                        b = true;
+                        keepLine = true;
                     }
                     test = inText.IndexOf("5=", 0, inText.Length);
                     if (test != -1)
                     {
                         newText = "5=" + obj.NUM5;
-                        b = true;
+                        keepLine = true;
                     }
                     test = inText.IndexOf("6=", 0, inText.Length);
                     if (test != -1)
                     {
                         newText = "6=" + obj.NUM6;
-                        b = true;
+                        keepLine = true;
                     }
                     test = inText.IndexOf("7=", 0, inText.Length);
                     if (test != -1)
                     {
                         newText = "7=" + obj.NUM7;
-                        b = true;
+                        keepLine = true;
                     }
                     test = inText.IndexOf("8=", 0, inText.Length);
                     if (test != -1)
                     {
                         newText = "8=" + obj.NUM8;
-                        b = true;
+                        keepLine = true;
                     }
                     test = inText.IndexOf("9=", 0, inText.Length);
                     if (test != -1)
                     {
                         newText = "9=" + obj.NUM9;
-                        b = true;
+                        keepLine = true;
                     }
                     test = inText.IndexOf("STAR=", 0, inText.Length);
                     if (test != -1)
                     {
                         newText = "STAR=" + obj.KEY_STAR;
-                        b = true;
+                        keepLine = true;
                     }
                     test = inText.IndexOf("HASH=", 0, inText.Length);
                     if (test != -1)
                     {
                         newText = "HASH=" + obj.KEY_POUND;
-                        b = true;
+                        keepLine = true;
                     }
                     test = inText.IndexOf("CLEAR=", 0, inText.Length);
                     if (test != -1)
                     {
                         newText = "CLEAR=" + obj.KEY_CLEAR;
-                        b = true;
+                        keepLine = true;
                     }
 
                     // Only lines that matched no key reach this check. Comments and section lines
                     // are kept unchanged, and every other unmatched line is left out of the
                     // output.
-                    if (!b)
+                    if (!keepLine)
                     {
                         if (inText.StartsWith("#"))
                         {
-                            b = true;
+                            keepLine = true;
                         }
                         if (inText.StartsWith("["))
                         {
-                            b = true;
+                            keepLine = true;
                         }
                         if (inText.StartsWith("[End]"))
                         {
@@ -768,7 +768,7 @@ namespace SyvaRel
                         }
                     }
 
-                    if (b)
+                    if (keepLine)
                     {
                         textToWrite = textToWrite + newText + "\r\n";  
                     }
