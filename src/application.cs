@@ -1098,15 +1098,15 @@ namespace SyvaRel
                     stream.Close();
                 }
 			}
-			catch (System.Exception saveException)
+			catch (System.Exception readException)
 			{
                 // The file is closed here too, so a profile that fails to load is not left open.
                 if (stream != null)
                 {
                     stream.Close();
                 }
-                MessageBox.Show("Error reading " + fileName + ": " + saveException.ToString(), APP_NAME, MessageBoxButtons.OK, MessageBoxIcon.Information);
-                Console.WriteLine(saveException.Message);
+                MessageBox.Show("Error reading " + fileName + ": " + readException.ToString(), APP_NAME, MessageBoxButtons.OK, MessageBoxIcon.Information);
+                Console.WriteLine(readException.Message);
 			}
         }
 
@@ -1280,10 +1280,10 @@ namespace SyvaRel
                 stream.Close();
 
             }
-            catch (System.Exception saveException)
+            catch (System.Exception readException)
             {
-                MessageBox.Show("Error reading " + fileName + ": " + saveException.ToString(), APP_NAME, MessageBoxButtons.OK, MessageBoxIcon.Information);
-                Console.WriteLine(saveException.Message);
+                MessageBox.Show("Error reading " + fileName + ": " + readException.ToString(), APP_NAME, MessageBoxButtons.OK, MessageBoxIcon.Information);
+                Console.WriteLine(readException.Message);
             }
         }
 
