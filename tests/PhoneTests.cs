@@ -78,8 +78,8 @@ namespace SyvaRel.Tests
                 Form form = new Form();
                 box = new TextBox();
                 form.Controls.Add(box);
-                box.GotFocus += delegate { focused.Set(); };
-                form.Shown += delegate { form.Activate(); box.Focus(); };
+                form.Activated += delegate { box.Focus(); focused.Set(); };
+                form.Shown += delegate { form.Activate(); };
                 Application.Run(form);
             });
             window.IsBackground = true;
